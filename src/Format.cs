@@ -156,11 +156,11 @@ namespace Seltevel.Launcher
         // Where a listed path sits on disk.
         public static string Local(string gameDir, string relative)
         {
-            // Slashes become backslashes and GetFullPath resolves the combined path. The prefix
-            // test appends a backslash so that a sibling such as C:\Game2 does not pass for
-            // C:\Game, and it ignores case as Windows paths do.
-            var full = Path.GetFullPath(Path.Combine(gameDir, relative.Replace('/', '\\')));
-            if (!full.StartsWith(gameDir.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+            // Slashes become the system's separator (a backslash on Windows) and GetFullPath
+            // resolves the combined path. The prefix test appends a separator so that a sibling
+            // such as C:\Game2 does not pass for C:\Game, and it ignores case as Windows paths do.
+            var full = Path.GetFullPath(Path.Combine(gameDir, relative.Replace('/', Path.DirectorySeparatorChar)));
+            if (!full.StartsWith(gameDir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("path outside the game folder: " + relative);
             return full;
         }
