@@ -1,0 +1,1 @@
+stand-in signature: the publisher's key is not to be had
