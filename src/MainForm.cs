@@ -72,7 +72,7 @@ namespace Seltevel.Launcher
             ClientSize = new Size(560, 380);
 
             // The icon and the banner come from embedded resources and are simply left out when
-            // missing.
+            // missing. The banner is copied, as an image read from a stream needs that stream open.
             using (var s = typeof(MainForm).Assembly.GetManifestResourceStream("icon.ico"))
                 if (s != null) Icon = new Icon(s);
 
@@ -82,7 +82,7 @@ namespace Seltevel.Launcher
                 SizeMode = PictureBoxSizeMode.Zoom,
             };
             using (var s = typeof(MainForm).Assembly.GetManifestResourceStream("banner.png"))
-                if (s != null) banner.Image = Image.FromStream(s);
+                if (s != null) using (var image = Image.FromStream(s)) banner.Image = new Bitmap(image);
             Controls.Add(banner);
 
             status.SetBounds(20, 206, 520, 44);
