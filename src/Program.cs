@@ -7,7 +7,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Http;
 using System.Threading;
 using System.Windows.Forms;
 

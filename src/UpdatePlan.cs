@@ -4,11 +4,7 @@
  * anything to do at all.
  */
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
-using System.IO.Compression;
 using System.Linq;
-using System.Net.Http;
-using System.Security.Cryptography;
 
 namespace Seltevel.Launcher
 {
