@@ -201,7 +201,7 @@ namespace Seltevel.Launcher
                 {
                     BeginInvoke(new Action(() =>
                     {
-                        bar.Value = all == 0 ? 100 : (int)(done * 100 / all);
+                        bar.Value = all == 0 ? 100 : done * 100 / all;
                         status.Text = "Checking the game files... " + done + " of " + all;
                     }));
                 }, cts.Token));
